@@ -44,4 +44,10 @@ public class BotWorkerAuthenticationScheme : AuthenticationHandler<BotWorkerAuth
                         }
         }));
     }
+
+    /// <summary>
+    /// A wrong token has already written its 401 response, so the challenge leaves it as it is.
+    /// </summary>
+    protected override Task HandleChallengeAsync(AuthenticationProperties properties)
+        => Response.HasStarted ? Task.CompletedTask : base.HandleChallengeAsync(properties);
 }
