@@ -100,9 +100,11 @@ public class ManagerBotService : IManagerBotService
             {
                 bot.LastErrorMessage = error?.Message;
                 if (error != null)
+                {
                     bot.FailCount++;
-                if (error != null && !_typeRetryExceptions.Contains(error.GetType()))
-                    bot.IsActive = false;
+                    if (!_typeRetryExceptions.Contains(error.GetType()))
+                        bot.IsActive = false;
+                }
             }
             bot.IsRunning = false;
             bot.Cancellation = null;
