@@ -22,12 +22,12 @@ public class BotWorkerAuthenticationScheme : AuthenticationHandler<BotWorkerAuth
     /// </summary>
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
     {
-        if (!Request.Headers.TryGetValue(BotWorkerAuthenticationDefaults.HeaderKey, out StringValues cookies))
+        if (!Request.Headers.TryGetValue(BotWorkerAuthenticationDefaults.HeaderKey, out StringValues headerValues))
             return await Task.FromResult(AuthenticateResult.Fail("Header Not Found."));
 
         // Compares against all values of the header, so a header sent twice never equals the
         // single configured token.
-        if (Options.Token != cookies)
+        if (Options.Token != headerValues)
         {
             Request.HttpContext.Response.StatusCode = 401; // Unauthorized
             await Request.HttpContext.Response.WriteAsync("Invalid Token");

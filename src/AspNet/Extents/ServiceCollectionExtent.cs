@@ -22,7 +22,7 @@ namespace BotWorker.AspNet.Extents
         {
             // Every non-word character becomes an underscore, one for one, so the length stays the
             // same. For example, "bot-worker 01" becomes "bot_worker_01".
-            instanceIdentifier = WhiteSpaceRegex().Replace(instanceIdentifier, "_");
+            instanceIdentifier = NonWordCharacterRegex().Replace(instanceIdentifier, "_");
             // This is a process-wide static that the last call overwrites, and it is set even if
             // the manager is never resolved.
             BotWorkerVariables.InstanceIdentifier = instanceIdentifier;
@@ -42,6 +42,6 @@ namespace BotWorker.AspNet.Extents
         }
 
         [GeneratedRegex("\\W")]
-        private static partial Regex WhiteSpaceRegex();
+        private static partial Regex NonWordCharacterRegex();
     }
 }
