@@ -23,26 +23,26 @@ public class BotWorkerAuthenticationScheme : AuthenticationHandler<BotWorkerAuth
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
     {
         if (!Request.Headers.TryGetValue(BotWorkerAuthenticationDefaults.HeaderKey, out StringValues headerValues))
-            return await Task.FromResult(AuthenticateResult.Fail("Header Not Found."));
+            return AuthenticateResult.Fail("Header Not Found.");
 
         // Compares against all values of the header, so a header sent twice never equals the
         // single configured token.
         if (Options.Token != headerValues)
         {
-            Request.HttpContext.Response.StatusCode = 401; // Unauthorized
+            Request.HttpContext.Response.StatusCode = StatusCodes.Status401Unauthorized;
             await Request.HttpContext.Response.WriteAsync("Invalid Token");
-            return await Task.FromResult(AuthenticateResult.Fail("Invalid Token."));
+            return AuthenticateResult.Fail("Invalid Token.");
         }
 
         // The identity has no claims, but it has an authentication type, so it counts as
         // authenticated; the ticket expires an hour after issue.
-        return await Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(new ClaimsIdentity(BotWorkerAuthenticationDefaults.AuthenticationType)), BotWorkerAuthenticationDefaults.AuthenticationScheme)
+        return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(new ClaimsIdentity(BotWorkerAuthenticationDefaults.AuthenticationType)), BotWorkerAuthenticationDefaults.AuthenticationScheme)
         {
             Properties =
                         {
                             ExpiresUtc = DateTimeOffset.UtcNow.AddHours(1)
                         }
-        }));
+        });
     }
 
     /// <summary>
